@@ -61,16 +61,8 @@ namespace AccountServer
         private void Handle(HttpListenerContext context)
         {
             var request = context.Request;
-            (int Status, object Body) answer;
-            try
-            {
-                var body = JObject.Parse(request.HasEntityBody ? new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd() : "{}");
-                answer = Answer(request.Url.AbsolutePath, name => (string)body[name] ?? request.QueryString[name] ?? "", request.Headers["Authorization"]);
-            }
-            catch (JsonException)
-            {
-                answer = Refuse(400, "请求格式错误");
-            }
+            var body = JObject.Parse(request.HasEntityBody ? new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd() : "{}");
+            (int Status, object Body) answer = Answer(request.Url.AbsolutePath, name => (string)body[name] ?? request.QueryString[name] ?? "", request.Headers["Authorization"]);
             var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(answer.Body));
             context.Response.StatusCode = answer.Status;
             context.Response.ContentType = "application/json; charset=utf-8";
