@@ -52,6 +52,8 @@ public class UpdaterTests
         var target = NewDir();
         foreach (var name in new[] { "UART配置软件.exe", "UART配置软件.exe.config", "Newtonsoft.Json.dll" })
             File.Copy(Path.Combine(BinDir, name), Path.Combine(source, name));
+        Directory.CreateDirectory(Path.Combine(source, "lang"));
+        File.WriteAllText(Path.Combine(source, "lang", "zh.txt"), "中文");
         File.WriteAllText(Path.Combine(target, "UART配置软件.exe"), "old");
         File.WriteAllText(Path.Combine(target, "settings.txt"), "kept");
 
@@ -63,6 +65,7 @@ public class UpdaterTests
         Assert.False(Directory.Exists(source));
         Assert.Equal(File.ReadAllBytes(Path.Combine(BinDir, "UART配置软件.exe")), File.ReadAllBytes(Path.Combine(target, "UART配置软件.exe")));
         Assert.True(File.Exists(Path.Combine(target, "UART配置软件.exe.config")));
+        Assert.Equal("中文", File.ReadAllText(Path.Combine(target, "lang", "zh.txt")));
         Assert.Equal("kept", File.ReadAllText(Path.Combine(target, "settings.txt")));
     }
 

@@ -330,10 +330,10 @@ namespace UART配置软件
                 // login has succeeded, it is built with a null token.
                 client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
 
-                // The arguments are inserted into the query string exactly as given. For example,
+                // The arguments are escaped into the query string. For example,
                 // table "users", aField "phone", aValue "123" and bField "name" produce
                 // "/query_field?table=users&a_field=phone&a_value=123&b_field=name".
-                var url = $"{baseUrl}/query_field?table={table}&a_field={aField}&a_value={aValue}&b_field={bField}";
+                var url = $"{baseUrl}/query_field?table={Uri.EscapeDataString(table)}&a_field={Uri.EscapeDataString(aField)}&a_value={Uri.EscapeDataString(aValue)}&b_field={Uri.EscapeDataString(bField)}";
                 var response = await client.GetAsync(url);
                 var responseData = await response.Content.ReadAsStringAsync();
 
@@ -526,8 +526,8 @@ namespace UART配置软件
         {
             using (var client = new HttpClient())
             {
-                // The phone number is concatenated into the query string exactly as given.
-                var response = await client.GetAsync(baseUrl + "/get_username_by_phone?phone_number=" + phoneNumber);
+                // The phone number is escaped into the query string.
+                var response = await client.GetAsync(baseUrl + "/get_username_by_phone?phone_number=" + Uri.EscapeDataString(phoneNumber));
                 var responseData = await response.Content.ReadAsStringAsync();
 
                 if (response.IsSuccessStatusCode)

@@ -24,10 +24,11 @@ class Updater
         {
             Console.WriteLine("替换文件");
             // 替换文件
-            foreach (var file in Directory.GetFiles(sourceDir))
+            foreach (var file in Directory.GetFiles(sourceDir, "*", SearchOption.AllDirectories))
             {
-                // Only top-level files are copied, overwriting same-named ones.
-                string destFile = Path.Combine(targetDir, Path.GetFileName(file));
+                // Files in subfolders keep their relative path, overwriting same-named ones.
+                string destFile = Path.Combine(targetDir, file.Substring(sourceDir.Length).TrimStart('\\', '/'));
+                Directory.CreateDirectory(Path.GetDirectoryName(destFile));
                 File.Copy(file, destFile, true);
             }
             Console.WriteLine("删除更新文件夹");
