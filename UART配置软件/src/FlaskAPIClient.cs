@@ -12,7 +12,6 @@ using System.Text;
 using System.Windows.Forms;
 using static UART配置软件.ShareCode;
 using Microsoft.SqlServer.Server;
-using System.Collections.Concurrent;
 using System.Net.NetworkInformation;
 using System.IO.Compression;
 
