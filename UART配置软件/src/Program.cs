@@ -16,25 +16,25 @@ namespace UART配置软件
             string line;
             while ((line = Console.ReadLine()) != null)
             {
-                var a = line.Split(' ');
+                var words = line.Split(' ');
                 try
                 {
-                    switch (a[0])
+                    switch (words[0])
                     {
-                        case "Register": Console.WriteLine(await client.RegisterAsync(a[1], a[2], a[3], a[4])); break;
-                        case "UpdateUsernameByPhone": Console.WriteLine(await client.UpdateUsernameByPhoneAsync(a[1], a[2], a[3])); break;
-                        case "Login": Console.WriteLine(await client.LoginAsync(a[1], a[2])); break;
-                        case "LoginWithUsername": Console.WriteLine(await client.LoginWithUsernameAsync(a[1], a[2])); break;
-                        case "LoginWithPhoneNumber": Console.WriteLine(await client.LoginWithPhoneNumberAsync(a[1], a[2])); break;
-                        case "RequestPasswordReset": Console.WriteLine(await client.RequestPasswordResetAsync(a[1])); break;
-                        case "ResetPassword": Console.WriteLine(await client.ResetPasswordAsync(a[1], a[2], a[3])); break;
-                        case "QueryField": Console.WriteLine(await client.QueryFieldAsync(a[1], a[2], a[3], a[4])); break;
-                        case "VerifyDeviceForUser": Console.WriteLine(await client.VerifyDeviceForUserAsync(a[1], a[2])); break;
-                        case "AddDeviceToUser": Console.WriteLine(await client.AddDeviceToUserAsync(a[1], a[2])); break;
-                        case "RequestVerificationCode": Console.WriteLine(await client.RequestVerificationCodeAsync(a[1])); break;
-                        case "RestoreDevice": Console.WriteLine(await client.RestoreDeviceAsync(a[1], a[2])); break;
-                        case "GetUsernameByPhoneNumber": Console.WriteLine(await client.GetUsernameByPhoneNumberAsync(a[1])); break;
-                        default: Console.WriteLine($"发生了一个错误: 未知命令 {a[0]}"); break;
+                        case "Register": Console.WriteLine(await client.RegisterAsync(words[1], words[2], words[3], words[4])); break;
+                        case "UpdateUsernameByPhone": Console.WriteLine(await client.UpdateUsernameByPhoneAsync(words[1], words[2], words[3])); break;
+                        case "Login": Console.WriteLine(await client.LoginAsync(words[1], words[2])); break;
+                        case "LoginWithUsername": Console.WriteLine(await client.LoginWithUsernameAsync(words[1], words[2])); break;
+                        case "LoginWithPhoneNumber": Console.WriteLine(await client.LoginWithPhoneNumberAsync(words[1], words[2])); break;
+                        case "RequestPasswordReset": Console.WriteLine(await client.RequestPasswordResetAsync(words[1])); break;
+                        case "ResetPassword": Console.WriteLine(await client.ResetPasswordAsync(words[1], words[2], words[3])); break;
+                        case "QueryField": Console.WriteLine(await client.QueryFieldAsync(words[1], words[2], words[3], words[4])); break;
+                        case "VerifyDeviceForUser": Console.WriteLine(await client.VerifyDeviceForUserAsync(words[1], words[2])); break;
+                        case "AddDeviceToUser": Console.WriteLine(await client.AddDeviceToUserAsync(words[1], words[2])); break;
+                        case "RequestVerificationCode": Console.WriteLine(await client.RequestVerificationCodeAsync(words[1])); break;
+                        case "RestoreDevice": Console.WriteLine(await client.RestoreDeviceAsync(words[1], words[2])); break;
+                        case "GetUsernameByPhoneNumber": Console.WriteLine(await client.GetUsernameByPhoneNumberAsync(words[1])); break;
+                        default: Console.WriteLine($"发生了一个错误: 未知命令 {words[0]}"); break;
                     }
                 }
                 catch (Exception ex)
