@@ -147,8 +147,7 @@ public class AccountTests
     [Fact]
     public async Task ProgramRunsTypedCommandsAgainstServerUrl()
     {
-        var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
+        var dir = UpdaterTests.NewDir();
         File.Copy(Path.Combine(UpdaterTests.BinDir, "UART配置软件.exe"), Path.Combine(dir, "UART配置软件.exe"));
         File.Copy(Path.Combine(UpdaterTests.BinDir, "Newtonsoft.Json.dll"), Path.Combine(dir, "Newtonsoft.Json.dll"));
         var config = File.ReadAllText(Path.Combine(UpdaterTests.BinDir, "UART配置软件.exe.config"));

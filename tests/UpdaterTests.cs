@@ -27,7 +27,7 @@ public class UpdaterTests
         }
     }
 
-    private static string NewDir()
+    internal static string NewDir()
     {
         var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
